@@ -45,15 +45,19 @@ int CloseHandle(intptr_t handle)
 
 int DuplicateHandle(intptr_t sourceProcess, intptr_t source, intptr_t targetProcess, intptr_t *target, uint32_t access, int inherit, uint32_t options)
 {
-    int slot = sourceProcess == CURRENT_PROCESS ? -1 : Find(sourceProcess, source);
-    if (sourceProcess != CURRENT_PROCESS && slot < 0) { errno = EBADF; return 0; }
-    // Signal 0 only asks whether the process is still running.
-    if (sourceProcess != CURRENT_PROCESS && syscall(SYS_pidfd_send_signal, (int)sourceProcess, 0, NULL, 0) != 0)
+    int slot = -1;
+    if (sourceProcess != CURRENT_PROCESS)
     {
-        for (slot = 0; slot < KEPT; slot++)
-            if (kept[slot].process == sourceProcess) Forget(slot);
-        errno = ESRCH;
-        return 0;
+        slot = Find(sourceProcess, source);
+        if (slot < 0) { errno = EBADF; return 0; }
+        // Signal 0 only asks whether the process is still running.
+        if (syscall(SYS_pidfd_send_signal, (int)sourceProcess, 0, NULL, 0) != 0)
+        {
+            for (slot = 0; slot < KEPT; slot++)
+                if (kept[slot].process == sourceProcess) Forget(slot);
+            errno = ESRCH;
+            return 0;
+        }
     }
     int empty = targetProcess == CURRENT_PROCESS ? -1 : Find(0, 0);
     if (targetProcess != CURRENT_PROCESS && empty < 0) { errno = EMFILE; return 0; }
