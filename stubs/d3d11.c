@@ -101,6 +101,12 @@ static int64_t Now(void)
     return now.tv_sec * NS_PER_SECOND + now.tv_nsec;
 }
 
+// Present n happens at n/60 s of the monotonic clock; this is the last one that has happened.
+static int64_t LatestPresent(void)
+{
+    return Now() * PRESENTS_PER_SECOND / NS_PER_SECOND;
+}
+
 static void Sleep(int64_t ns)
 {
     struct timespec wait = { ns / NS_PER_SECOND, ns % NS_PER_SECOND };
@@ -202,17 +208,17 @@ static HRESULT GetOutputDesc(Object *self, OutputDesc *desc)
 static HRESULT DuplicateOutput(Object *self, Object *device, Object **duplication)
 {
     *duplication = Create(duplicationMethods, self);
-    (*duplication)->present = Now() * PRESENTS_PER_SECOND / NS_PER_SECOND;
+    (*duplication)->present = LatestPresent();
     return S_OK;
 }
 
-// Present n happens at n/60 s of the monotonic clock. A present already passed is handed out at
-// once; otherwise the call waits for the next one, up to the timeout.
+// A present not yet handed out is handed out at once; otherwise the call waits for the next
+// one, up to the timeout.
 static HRESULT AcquireNextFrame(Object *self, uint32_t timeoutMs, FrameInfo *info, Object **image)
 {
     *image = NULL;
     if (self->held) return DXGI_ERROR_INVALID_CALL;
-    int64_t latest = Now() * PRESENTS_PER_SECOND / NS_PER_SECOND;
+    int64_t latest = LatestPresent();
     if (latest <= self->present)
     {
         int64_t next = self->present + 1, wait = (next * NS_PER_SECOND + PRESENTS_PER_SECOND - 1) / PRESENTS_PER_SECOND - Now();
