@@ -142,7 +142,7 @@ internal static class DxgiTextureProducer
                             // blocks still release the output, adapter and DXGI device references
                             // taken along the way.
                             if (hr >= 0) return duplication;
-                            Console.WriteLine("DuplicateOutput saída {0}: 0x{1:X8}", output, hr);
+                            Console.Error.WriteLine("DuplicateOutput saída {0}: 0x{1:X8}", output, hr);
                             if (duplication != IntPtr.Zero) Marshal.Release(duplication);
                         }
                         finally { Marshal.Release(output1); }
@@ -348,10 +348,10 @@ internal static class DxgiTextureProducer
                     // The desktop image reference must be dropped before ReleaseFrame, because
                     // DXGI reuses the surface for the next frame.
                     if (desktopImage != IntPtr.Zero) Marshal.Release(desktopImage);
-                    Marshal.ThrowExceptionForHR(release(duplication));
                     // A lease that was never handed to the consumer, for example because the copy
-                    // threw, is destroyed rather than queued again.
+                    // threw, is destroyed rather than queued again, before ReleaseFrame can throw.
                     if (!transferred) CloseLease(lease, target);
+                    Marshal.ThrowExceptionForHR(release(duplication));
                 }
             }
             return 0;
