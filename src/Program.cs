@@ -175,7 +175,7 @@ internal static class DxgiTextureProducer
     private static int Main(string[] args)
     {
         IntPtr device = IntPtr.Zero, context = IntPtr.Zero, duplication = IntPtr.Zero, target = IntPtr.Zero, query = IntPtr.Zero;
-        var next = new Dictionary<int, Lease>();
+        var lent = new Dictionary<int, Lease>();
         var free = new Queue<Lease>();
         try
         {
@@ -233,16 +233,16 @@ internal static class DxgiTextureProducer
                     Lease retired;
                     // Unknown, malformed or repeated ids are ignored, so a frame can only be
                     // returned once.
-                    if (int.TryParse(command, out id) && next.TryGetValue(id, out retired))
+                    if (int.TryParse(command, out id) && lent.TryGetValue(id, out retired))
                     {
                         // A returned lease keeps its texture and handles, so the next frame of the
                         // same size avoids creating new ones.
-                        next.Remove(id);
+                        lent.Remove(id);
                         free.Enqueue(retired);
                     }
                 }
                 // At most two frames are lent to the consumer at a time.
-                if (next.Count >= 2 || started.Elapsed.TotalMilliseconds < nextFrame)
+                if (lent.Count >= 2 || started.Elapsed.TotalMilliseconds < nextFrame)
                 {
                     // More DXGI frames cannot be used when the bounded stream is
                     // full or the selected source cadence is ahead.
@@ -335,7 +335,7 @@ internal static class DxgiTextureProducer
                         if (!DuplicateHandle(GetCurrentProcess(), lease.Local, target, out lease.Remote, 0, false, 0x2)) throw new Win32Exception();
                     }
                     frameId++;
-                    next.Add(frameId, lease);
+                    lent.Add(frameId, lease);
                     transferred = true;
                     Console.WriteLine("{{\"id\":{0},\"handle\":\"{1}\",\"width\":{2},\"height\":{3},\"timestamp\":{4}}}",
                         frameId, lease.Remote.ToInt64(), desc.Width, desc.Height, started.ElapsedTicks * 1000000L / Stopwatch.Frequency);
@@ -365,7 +365,7 @@ internal static class DxgiTextureProducer
         {
             // Local and remote handles have their own references; closing both is
             // deliberate.
-            foreach (Lease lease in next.Values) CloseLease(lease, target);
+            foreach (Lease lease in lent.Values) CloseLease(lease, target);
             foreach (Lease lease in free) CloseLease(lease, target);
             if (query != IntPtr.Zero) Marshal.Release(query);
             if (duplication != IntPtr.Zero) Marshal.Release(duplication);
