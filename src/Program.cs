@@ -263,13 +263,13 @@ internal static class DxgiTextureProducer
                     // LastPresentTime can be zero for pointer-only/stale metadata.
                     if (info.LastPresentTime == 0) { free.Enqueue(lease); transferred = true; continue; }
                     IntPtr source = IntPtr.Zero;
-                    Guid id2d1Image = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
-                    Marshal.ThrowExceptionForHR(Marshal.QueryInterface(desktopImage, ref id2d1Image, out source));
+                    Guid d3d11Texture2D = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
+                    Marshal.ThrowExceptionForHR(Marshal.QueryInterface(desktopImage, ref d3d11Texture2D, out source));
                     TextureDesc desc;
                     try
                     {
-                        var texture = (GetTextureDescFn)VTableMethod(source, 10, typeof(GetTextureDescFn));
-                        texture(source, out desc);
+                        var getTextureDesc = (GetTextureDescFn)VTableMethod(source, 10, typeof(GetTextureDescFn));
+                        getTextureDesc(source, out desc);
                         desc.Usage = 0; // D3D11_USAGE_DEFAULT
                         desc.BindFlags = 0x28; // shader resource + render target
                         desc.CPUAccessFlags = 0;
