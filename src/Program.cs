@@ -341,7 +341,7 @@ internal static class DxgiTextureProducer
                         frameId, lease.Remote.ToInt64(), desc.Width, desc.Height, started.ElapsedTicks * 1000000L / Stopwatch.Frequency);
                     // Consumers may release a two-frame queue together. Cap catch-up
                     // bursts to the 60 FPS cadence.
-                    nextFrame = Math.Max(nextFrame + 16.666666666666668, started.Elapsed.TotalMilliseconds);
+                    nextFrame = Math.Max(nextFrame + 1000.0 / 60, started.Elapsed.TotalMilliseconds);
                 }
                 finally
                 {
